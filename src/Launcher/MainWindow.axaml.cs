@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
+using WeldaRel.Core;
 using WeldaRel.Launcher.Services;
 using WeldaRel.Launcher.ViewModels;
 using WeldaRel.Launcher.Views;
@@ -89,7 +90,7 @@ public partial class MainWindow : Window
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-            var json = await http.GetStringAsync("https://store.launcher-portal.example/api/store/catalog");
+            var json = await http.GetStringAsync($"{LauncherService.ApiUrl}/api/store/catalog");
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
@@ -236,7 +237,7 @@ public partial class MainWindow : Window
         var gameTitle = entry.FullName;
 
         // Create and wire new VM
-        _gameViewModel = new GameDetailViewModel(_launcher, productId, gameTitle);
+        _gameViewModel = new GameDetailViewModel(_launcher, productId, gameTitle) { Category = entry.Category };
         GameDetailView.DataContext = _gameViewModel;
         _gameViewModel.OpenPropertiesRequested += OnOpenProperties;
         _gameViewModel.ViewChangelogRequested += OnViewChangelog;
@@ -548,7 +549,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The emoji is shown only when the item has no icon geometry (see HasIconGeometry in the
+    /// The emoji is shown only when the item has no icon geometry (see HasVectorIcon in the
     /// template).
     /// </summary>
     private static string GetProductEmoji(string category, string productId) => productId switch

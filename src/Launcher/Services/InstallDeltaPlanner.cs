@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using WeldaRel.DepotCli.ChunkManager;
+using static WeldaRel.DepotCli.ChunkManager;
 
 namespace WeldaRel.Launcher.Services;
 

@@ -15,7 +15,7 @@ namespace WeldaRel.Launcher.Services;
 
 public class LauncherService
 {
-    public const string ApiUrl = "https://www.weldarel.net";
+    public static readonly string ApiUrl = Environment.GetEnvironmentVariable("WELDAREL_API_URL") ?? "https://www.weldarel.net";
     private const int CALLBACK_PORT_MIN = 49152;
     private const int CALLBACK_PORT_MAX = 49162;
     private const int MAX_PARALLEL_DOWNLOADS = 16;
@@ -203,7 +203,7 @@ public class LauncherService
                      localManifest.BuildNumber != serverManifest.BuildNumber)
             {
                 var estimatedDownload = ChunkManager.EstimateDownloadSize(localManifest, serverManifest);
-                StatusChanged?.Invoke(LauncherState.Updating, FormatVersion(localManifest), FormatBytes(estimatedDownload),
+                StatusChanged?.Invoke(LauncherState.NeedsUpdate, FormatVersion(localManifest), FormatBytes(estimatedDownload),
                     $"{(PinnedVersion == null ? "Update" : "Selected release")}: {FormatVersion(localManifest)} → {FormatVersion(serverManifest)}");
 
                 if (AutoUpdate && checkId == _updateCheckId)
@@ -278,7 +278,7 @@ public class LauncherService
         }
         catch (OperationCanceledException)
         {
-            StatusChanged?.Invoke(localManifest is null ? LauncherState.NeedsInstall : LauncherState.Updating,
+            StatusChanged?.Invoke(localManifest is null ? LauncherState.NeedsInstall : LauncherState.NeedsUpdate,
                 localManifest is null ? null : FormatVersion(localManifest), null,
                 "Download cancelled. Saved progress will be reused when you try again.");
         }
@@ -289,7 +289,7 @@ public class LauncherService
                 StatusChanged?.Invoke(LauncherState.Offline, null, null, "Cannot connect to the download service: " + ex.Message);
                 return;
             }
-            var state = localManifest is null ? LauncherState.NeedsInstall : LauncherState.Updating;
+            var state = localManifest is null ? LauncherState.NeedsInstall : LauncherState.NeedsUpdate;
             var size = localManifest is null ? null : FormatBytes(ChunkManager.EstimateDownloadSize(localManifest, serverManifest));
             var action = localManifest is null ? "Install" : downloadVersion is null ? "Update" : "Install selected version";
             StatusChanged?.Invoke(state, FormatVersion(serverManifest), size,
@@ -589,7 +589,7 @@ public class LauncherService
                     UseShellExecute = false
                 };
             }
-            else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            else
             {
                 var exeFiles = Directory.GetFiles(GameDirectory, "*.exe", SearchOption.TopDirectoryOnly)
                     .Where(f => !Path.GetFileName(f).StartsWith("Unity", StringComparison.OrdinalIgnoreCase))
@@ -603,10 +603,6 @@ public class LauncherService
                     WorkingDirectory = GameDirectory,
                     UseShellExecute = true
                 };
-            }
-            else
-            {
-                return false;
             }
 
             // A previous Hub instance can remain open after an update. Do not
@@ -958,7 +954,7 @@ public class LauncherService
     {
         if (IsMachineActivated)
         {
-            try { return await _machine!.GetValidTokensAsync(); }
+            try { return await _machine!.GetValidTokensAsync(default); }
             catch (ApiException)
             {
                 _settings.Auth.OfflineAccess.Clear();
@@ -1653,6 +1649,7 @@ public class LauncherService
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return "macos";
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return "windows";
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) return "linux";
         throw new PlatformNotSupportedException();
     }
 }

@@ -25,7 +25,7 @@ namespace WeldaRel.Launcher.ViewModels;
 /// </summary>
 public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
 {
-    private const string API_URL = "https://store.example";
+    private static readonly string API_URL = LauncherService.ApiUrl;
 
     private readonly LauncherService _launcher;
     private readonly HttpClient _http;
@@ -41,6 +41,7 @@ public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
 
     private string _gameTitle;
     public string GameTitle => _gameTitle;
+    public string Category { get; init; } = "";
 
     public event PropertyChangedEventHandler? PropertyChanged;
     public event Action? OpenPropertiesRequested;

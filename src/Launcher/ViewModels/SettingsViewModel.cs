@@ -76,6 +76,18 @@ namespace WeldaRel.Launcher.ViewModels
         }
 
         public bool SupportsStartup => OperatingSystem.IsWindows();
+        public bool IsMacOS => OperatingSystem.IsMacOS();
+
+        private string _statusMessage = "";
+        public string StatusMessage
+        {
+            get => _statusMessage;
+            private set { if (SetProperty(ref _statusMessage, value)) OnPropertyChanged(nameof(HasStatusMessage)); }
+        }
+        public bool HasStatusMessage => !string.IsNullOrEmpty(StatusMessage);
+
+        private bool _isBusy;
+        public bool IsNotBusy => !_isBusy;
 
         public bool AutoStartOnBoot
         {
@@ -144,6 +156,9 @@ namespace WeldaRel.Launcher.ViewModels
 
         public async Task LoginAsync()
         {
+            _isBusy = true;
+            OnPropertyChanged(nameof(IsNotBusy));
+            StatusMessage = "Finish signing in with your browser…";
             try
             {
                 await _launcher.LoginAsync();
@@ -153,6 +168,12 @@ namespace WeldaRel.Launcher.ViewModels
             {
                 StartupError = "Sign-in could not be completed. Please try again.";
                 OnPropertyChanged(nameof(StartupError));
+            }
+            finally
+            {
+                _isBusy = false;
+                OnPropertyChanged(nameof(IsNotBusy));
+                StatusMessage = "";
             }
         }
 

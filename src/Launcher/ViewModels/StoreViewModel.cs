@@ -18,7 +18,7 @@ namespace WeldaRel.Launcher.ViewModels;
 /// </summary>
 public class StoreViewModel : INotifyPropertyChanged
 {
-    private const string API_URL = "https://www.simstore.example";
+    private static readonly string API_URL = LauncherService.ApiUrl;
     private readonly HttpClient _http;
     private readonly SettingsManager _settings;
 
@@ -249,6 +249,7 @@ public class StoreGameItem : INotifyPropertyChanged
     /// <summary>True when a brand glyph exists for this title.</summary>
     public bool HasVectorIcon => IconGeometry != null;
     public bool RequiresSubscription { get; set; }
+    public string PriceLabel => RequiresSubscription ? "Subscription" : "Free";
     public List<ContentPackItem> ContentPacks { get; } = new();
 
     public bool IsInstalled

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using WeldaRel.Launcher.Models;
 using WeldaRel.Launcher.ViewModels;
 
 namespace WeldaRel.Launcher.Views

@@ -9,18 +9,9 @@ using WeldaRel.Launcher.Services;
 namespace WeldaRel.Launcher.Views;
 
 /// <summary>Manual activation of this PC with a supplied code.</summary>
-public class MachineActivationWindow : Window
+public partial class MachineActivationWindow : Window
 {
     readonly LauncherService _launcher;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-    internal global::Avalonia.Controls.TextBox CodeInput = default!;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-    internal global::Avalonia.Controls.TextBlock StatusText = default!;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-    internal global::Avalonia.Controls.Button ActivateButton = default!;
 
     public MachineActivationWindow(LauncherService launcher)
     {
@@ -90,19 +81,4 @@ public class MachineActivationWindow : Window
     }
 
     void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        CodeInput = nameScope?.Find<global::Avalonia.Controls.TextBox>("CodeInput")!;
-        StatusText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("StatusText")!;
-        ActivateButton = nameScope?.Find<global::Avalonia.Controls.Button>("ActivateButton")!;
-
-    }
 }
