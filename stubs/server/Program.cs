@@ -13,10 +13,10 @@ var app = builder.Build();
 var config = app.Configuration;
 var dataDir = Path.Combine(AppContext.BaseDirectory, "data");
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-var tokens = new TokenIssuer(config["Stub:TokenSecret"] ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
+var tokens = new TokenIssuer(config["Stub:TokenSecret"] ?? "vds-stand-in-secret");
 var depot = await Depot.PublishAsync(dataDir, config.GetValue("Stub:TerrainMiB", 24));
 var unlocked = new System.Collections.Concurrent.ConcurrentDictionary<string, HashSet<string>>();
-var chunkDelay = config.GetValue("Stub:ChunkDelayMs", 0);
+var chunkDelay = config.GetValue("Stub:ChunkDelayMsPerMiB", 0);
 var account = new Account(config["Stub:UserId"] ?? "user-demo", config["Stub:Email"] ?? "demo@vds.test",
     config["Stub:Name"] ?? "Demo Learner");
 
@@ -50,14 +50,16 @@ app.MapGet("/api/depot/{product}/manifests/{platform}/{branch}", (string product
 });
 app.MapGet("/api/depot/{product}/chunk/{hash}", async (string product, string hash) =>
 {
-    await Task.Delay(chunkDelay);
-    return depot.PublicChunk(product, hash) is { } data ? Results.Bytes(data, "application/octet-stream") : Results.NotFound();
+    if (depot.PublicChunk(product, hash) is not { } data) return Results.NotFound();
+    await Task.Delay(chunkDelay * data.Length / (1024 * 1024));
+    return Results.Bytes(data, "application/octet-stream");
 });
 app.MapGet("/api/depot/{product}/private/{branch}/chunk/{hash}", async (string product, string branch, string hash, HttpRequest request) =>
 {
     if (Denied(product, branch, request) is { } denied) return denied;
-    await Task.Delay(chunkDelay);
-    return depot.BranchChunk(product, branch, hash) is { } data ? Results.Bytes(data, "application/octet-stream") : Results.NotFound();
+    if (depot.BranchChunk(product, branch, hash) is not { } data) return Results.NotFound();
+    await Task.Delay(chunkDelay * data.Length / (1024 * 1024));
+    return Results.Bytes(data, "application/octet-stream");
 });
 app.MapGet("/api/depot/branches", (string productId, HttpRequest request) =>
 {
