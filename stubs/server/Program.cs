@@ -51,14 +51,14 @@ app.MapGet("/api/depot/{product}/manifests/{platform}/{branch}", (string product
 app.MapGet("/api/depot/{product}/chunk/{hash}", async (string product, string hash) =>
 {
     if (depot.PublicChunk(product, hash) is not { } data) return Results.NotFound();
-    await Task.Delay(chunkDelay * data.Length / (1024 * 1024));
+    await Task.Delay((int)(chunkDelay * (long)data.Length / (1024 * 1024)));
     return Results.Bytes(data, "application/octet-stream");
 });
 app.MapGet("/api/depot/{product}/private/{branch}/chunk/{hash}", async (string product, string branch, string hash, HttpRequest request) =>
 {
     if (Denied(product, branch, request) is { } denied) return denied;
     if (depot.BranchChunk(product, branch, hash) is not { } data) return Results.NotFound();
-    await Task.Delay(chunkDelay * data.Length / (1024 * 1024));
+    await Task.Delay((int)(chunkDelay * (long)data.Length / (1024 * 1024)));
     return Results.Bytes(data, "application/octet-stream");
 });
 app.MapGet("/api/depot/branches", (string productId, HttpRequest request) =>
