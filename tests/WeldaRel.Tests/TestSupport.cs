@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
+using WeldaRel.Core;
 using WeldaRel.DepotCli;
 using WeldaRel.Launcher;
 using WeldaRel.Launcher.Services;
@@ -48,12 +49,16 @@ public static class Api
             while (true)
             {
                 var context = await listener.GetContextAsync();
-                var path = context.Request.Url!.AbsolutePath;
-                Requests.Enqueue(path);
-                var (status, body) = Routes.TryGetValue(path, out var route) ? route(context.Request) : (404, []);
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
+                _ = Task.Run(async () =>
+                {
+                    var path = context.Request.Url!.AbsolutePath;
+                    Requests.Enqueue(path);
+                    var (status, body) = Routes.TryGetValue(path, out var route) ? route(context.Request) : (404, []);
+                    context.Response.StatusCode = status;
+                    context.Response.ContentLength64 = body.Length;
+                    try { await context.Response.OutputStream.WriteAsync(body); context.Response.Close(); }
+                    catch (Exception) { }
+                });
             }
         });
     }
@@ -80,6 +85,8 @@ public static class Api
         manifest.PrivateChunks = branch.StartsWith("client-");
         var json = Encoding.UTF8.GetBytes(ChunkManager.SerializeManifest(manifest));
         Routes[$"/api/depot/{product}/manifest/linux/{branch}/{version}"] = _ => (200, json);
+        Routes[$"/api/depot/{product}/changelog"] = _ => (200, JsonSerializer.SerializeToUtf8Bytes(new
+        { changelog = new[] { new { version, createdAt = "2026-11-01", releaseNotes = "Notes for " + version } } }));
         if (latest) Routes[$"/api/depot/{product}/manifest/linux/{branch}"] = _ => (200, json);
         var chunkPath = manifest.PrivateChunks ? $"/api/depot/{product}/private/{branch}/chunk/" : $"/api/depot/{product}/chunk/";
         foreach (var (hash, data) in result.NewChunks) Routes[chunkPath + hash] = _ => (200, data);
@@ -87,8 +94,41 @@ public static class Api
     }
 
     /// <summary>A LauncherService with its own settings folder, as the Hub creates it.</summary>
-    public static LauncherService Launcher(string? settingsDir = null) =>
-        new(null, new SettingsManager(settingsDir ?? TempDir()));
+    public static LauncherService Launcher(string? settingsDir = null, IMachineCredentialStore? machineStore = null)
+    {
+        var settings = new SettingsManager(settingsDir ?? TempDir());
+        settings.Global.DefaultLibraryPath = Path.Combine(settings.BaseDirectory, "Games");
+        return new(null, settings, machineStore);
+    }
+
+    /// <summary>A stand-in game for a test build: it writes its arguments to a file.</summary>
+    public static (string Script, string ArgsFile) Game()
+    {
+        var argsFile = Path.Combine(TempDir(), "args.txt");
+        return ($"#!/bin/sh\necho \"$@\" > {argsFile}.tmp && mv {argsFile}.tmp {argsFile}\n", argsFile);
+    }
+
+    /// <summary>A JWT-shaped token whose payload carries sub and email, as the service issues.</summary>
+    public static string Jwt(string sub) => "e30." + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(
+        new { sub, email = sub + "@example.test" })).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+
+    public static void SignIn(LauncherService launcher, string sub = "user-1", double hours = 1)
+    {
+        launcher.Settings.Auth.Tokens = new StoredTokens
+        { IdToken = Jwt(sub), AccessToken = Jwt(sub), RefreshToken = "refresh-" + sub, ExpiresAt = DateTime.UtcNow.AddHours(hours) };
+        launcher.Settings.SaveAuth();
+    }
+
+    /// <summary>A folder on PATH with an xdg-open that records what it was asked to open.</summary>
+    public static string FakeOpener()
+    {
+        var bin = TempDir();
+        var log = Path.Combine(bin, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {log}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return log;
+    }
 
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
@@ -100,4 +140,25 @@ public static class Api
             await Task.Delay(20);
         }
     }
+}
+
+/// <summary>The game side's transport and serializer for the Core handoff.</summary>
+public sealed class HttpTransport : WeldaRel.Core.IApiTransport
+{
+    public async Task<WeldaRel.Core.ApiResponse> SendAsync(WeldaRel.Core.ApiRequest request, CancellationToken cancellationToken)
+    {
+        using var http = new HttpClient();
+        using var message = new HttpRequestMessage(new HttpMethod(request.Method), request.Url) { Content = new StringContent(request.Body ?? "") };
+        foreach (var (name, value) in request.Headers ?? []) if (name != "Content-Type") message.Headers.Add(name, value);
+        using var response = await http.SendAsync(message, cancellationToken);
+        return new WeldaRel.Core.ApiResponse { StatusCode = (int)response.StatusCode, Body = await response.Content.ReadAsStringAsync(cancellationToken) };
+    }
+}
+
+public sealed class Json : WeldaRel.Core.IJsonSerializer, WeldaRel.Core.IClock
+{
+    static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
+    public string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
+    public T Deserialize<T>(string json) => JsonSerializer.Deserialize<T>(json, Options)!;
+    public DateTime UtcNow => DateTime.UtcNow;
 }
