@@ -136,7 +136,11 @@ public static class Api
         while (!condition())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException("Condition not reached.");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            {
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            }
             await Task.Delay(20);
         }
     }
