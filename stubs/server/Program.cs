@@ -12,7 +12,6 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 var config = app.Configuration;
 var dataDir = Path.Combine(AppContext.BaseDirectory, "data");
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 var tokens = new TokenIssuer(config["Stub:TokenSecret"] ?? "vds-stand-in-secret");
 var depot = await Depot.PublishAsync(dataDir, config.GetValue("Stub:TerrainMiB", 24));
 var unlocked = new System.Collections.Concurrent.ConcurrentDictionary<string, HashSet<string>>();
@@ -149,7 +148,7 @@ app.Run();
 
 record Account(string Id, string Email, string Name);
 record Branch(string ProductId, string BranchId, string Name, string? Password, List<string> Users);
-record Release(string ProductId, string Branch, string Version, string BuildNumber, DateTime CreatedAt, string ReleaseNotes, bool Private, ChunkManager.Manifest Manifest);
+record Release(string ProductId, string Branch, string Version, DateTime CreatedAt, string ReleaseNotes, ChunkManager.Manifest Manifest);
 
 /// <summary>JWT-shaped HS256 tokens carrying sub, email and name, signed with the stand-in's secret.</summary>
 class TokenIssuer(string secret)
@@ -215,7 +214,7 @@ class Depot
             foreach (var (hash, data) in result.NewChunks) depot._chunks[hash] = data;
             foreach (var chunk in result.Manifest.Files.SelectMany(f => f.Chunks))
                 depot._owners.Add((product, isPrivate ? branch : "", chunk.Hash));
-            depot._releases.Add(new Release(product, branch, version, result.Manifest.BuildNumber, result.Manifest.CreatedAt, result.Manifest.ReleaseNotes, isPrivate, result.Manifest));
+            depot._releases.Add(new Release(product, branch, version, result.Manifest.CreatedAt, result.Manifest.ReleaseNotes, result.Manifest));
         }
         work.Delete(true);
         return depot;

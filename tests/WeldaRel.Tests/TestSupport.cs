@@ -68,9 +68,8 @@ public static class Api
         Routes[path] = _ => (status, JsonSerializer.SerializeToUtf8Bytes(body));
     public static string TempDir() => Directory.CreateTempSubdirectory("vds-test-").FullName;
 
-    /// <summary>Chunks a build folder with the project's ChunkManager and serves it as the depot.</summary>
-    public static async Task<ChunkManager.Manifest> Publish(Dictionary<string, string> files, string version,
-        string branch = "public", string product = "weldarel", bool latest = true)
+    /// <summary>Chunks a build folder with the project's ChunkManager and serves it as the latest public release.</summary>
+    public static async Task Publish(Dictionary<string, string> files, string version)
     {
         var folder = TempDir();
         foreach (var (path, text) in files)
@@ -79,18 +78,13 @@ public static class Api
             File.WriteAllText(Path.Combine(folder, path), text);
             if (path.EndsWith(".exe")) File.SetUnixFileMode(Path.Combine(folder, path), (UnixFileMode)0b111_101_101);
         }
-        var result = await new ChunkManager().ChunkDirectory(folder, version, "linux", branch);
-        var manifest = result.Manifest;
-        manifest.ProductId = product;
-        manifest.PrivateChunks = branch.StartsWith("client-");
-        var json = Encoding.UTF8.GetBytes(ChunkManager.SerializeManifest(manifest));
-        Routes[$"/api/depot/{product}/manifest/linux/{branch}/{version}"] = _ => (200, json);
-        Routes[$"/api/depot/{product}/changelog"] = _ => (200, JsonSerializer.SerializeToUtf8Bytes(new
+        var result = await new ChunkManager().ChunkDirectory(folder, version, "linux", "public");
+        var json = Encoding.UTF8.GetBytes(ChunkManager.SerializeManifest(result.Manifest));
+        Routes[$"/api/depot/weldarel/manifest/linux/public/{version}"] = _ => (200, json);
+        Routes["/api/depot/weldarel/manifest/linux/public"] = _ => (200, json);
+        Routes["/api/depot/weldarel/changelog"] = _ => (200, JsonSerializer.SerializeToUtf8Bytes(new
         { changelog = new[] { new { version, createdAt = "2026-11-01", releaseNotes = "Notes for " + version } } }));
-        if (latest) Routes[$"/api/depot/{product}/manifest/linux/{branch}"] = _ => (200, json);
-        var chunkPath = manifest.PrivateChunks ? $"/api/depot/{product}/private/{branch}/chunk/" : $"/api/depot/{product}/chunk/";
-        foreach (var (hash, data) in result.NewChunks) Routes[chunkPath + hash] = _ => (200, data);
-        return manifest;
+        foreach (var (hash, data) in result.NewChunks) Routes["/api/depot/weldarel/chunk/" + hash] = _ => (200, data);
     }
 
     /// <summary>A LauncherService with its own settings folder, as the Hub creates it.</summary>
@@ -147,19 +141,19 @@ public static class Api
 }
 
 /// <summary>The game side's transport and serializer for the Core handoff.</summary>
-public sealed class HttpTransport : WeldaRel.Core.IApiTransport
+public sealed class HttpTransport : IApiTransport
 {
-    public async Task<WeldaRel.Core.ApiResponse> SendAsync(WeldaRel.Core.ApiRequest request, CancellationToken cancellationToken)
+    public async Task<ApiResponse> SendAsync(ApiRequest request, CancellationToken cancellationToken)
     {
         using var http = new HttpClient();
         using var message = new HttpRequestMessage(new HttpMethod(request.Method), request.Url) { Content = new StringContent(request.Body ?? "") };
         foreach (var (name, value) in request.Headers ?? []) if (name != "Content-Type") message.Headers.Add(name, value);
         using var response = await http.SendAsync(message, cancellationToken);
-        return new WeldaRel.Core.ApiResponse { StatusCode = (int)response.StatusCode, Body = await response.Content.ReadAsStringAsync(cancellationToken) };
+        return new ApiResponse { StatusCode = (int)response.StatusCode, Body = await response.Content.ReadAsStringAsync(cancellationToken) };
     }
 }
 
-public sealed class Json : WeldaRel.Core.IJsonSerializer, WeldaRel.Core.IClock
+public sealed class Json : IJsonSerializer, IClock
 {
     static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
     public string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
