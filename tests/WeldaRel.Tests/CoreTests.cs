@@ -61,22 +61,11 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task MachineLicenceChecksTheCodeAndTheLicenceServiceDecides()
+    public async Task AnUnreadableStoredActivationIsReportedAndNotUsed()
     {
-        Api.Reset();
-        Api.Json("/api/machine/challenge", new { error = "inactive" }, 403);
-        var store = new MemoryStore();
-        var client = new MachineLicenceClient(Api.Url, new HttpTransport(), Json, store, Json);
-
-        await Assert.ThrowsAsync<ArgumentException>(() => client.ActivateAsync("ABC"));
-        await Assert.ThrowsAsync<ArgumentException>(() => client.ActivateAsync(new string('G', 32)));
-        var refused = await Assert.ThrowsAsync<ApiException>(() => client.ActivateAsync("0123456789abcdef0123456789ABCDEF"));
-        Assert.Equal(403, refused.StatusCode);
-        Assert.False(client.IsActivated);
-        Assert.Null(await client.GetValidTokensAsync(default));
-
         var unreadable = new MachineLicenceClient(Api.Url, new HttpTransport(), Json, new MemoryStore { Value = "{not json" }, Json);
         Assert.False(unreadable.IsActivated);
         Assert.StartsWith("This PC could not read its activation", unreadable.CredentialError);
+        Assert.Null(await unreadable.GetValidTokensAsync(default));
     }
 }

@@ -33,6 +33,10 @@ public class LauncherServiceTests
         Api.Reset();
         var (game, _) = Api.Game();
         await Api.Publish(new() { ["VDSPro.exe"] = game, ["data/lessons.json"] = "[1,2]" }, "1.0.0");
+        // The first request for a chunk fails with a server error; the retry installs it.
+        var chunk = Api.Routes["/api/depot/weldarel/chunk/" + ChunkOf("[1,2]")];
+        var failures = 1;
+        Api.Routes["/api/depot/weldarel/chunk/" + ChunkOf("[1,2]")] = request => Interlocked.Decrement(ref failures) >= 0 ? (500, []) : chunk(request);
         var (log, launcher) = Watch(Api.Launcher());
         var progress = new List<int>();
         launcher.ProgressChanged += (percent, _, _) => { lock (progress) progress.Add(percent); };
@@ -118,16 +122,6 @@ public class LauncherServiceTests
         await launcher.WaitForSessionHandoffAsync();
         await Assert.ThrowsAnyAsync<Exception>(() => HubSessionHandoff.ReceiveAsync(args, new HttpTransport(), Json, Json, default));
         await Api.Until(() => log.Any(entry => entry.State == LauncherState.Ready));
-    }
-
-    [Fact]
-    public async Task PlaySignedOutTellsTheGame()
-    {
-        Api.Reset();
-        var (launcher, argsFile) = await Installed();
-        Assert.True(launcher.LaunchGame());
-        await Api.Until(() => File.Exists(argsFile));
-        Assert.Equal("--vds-hub-signed-out", File.ReadAllText(argsFile).Trim());
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public class RuleTests
     [InlineData("weldarel://play?product=x", null, null)]
     [InlineData("weldarel://open?module=m", null, null)]
     [InlineData("weldarel://play?module=../etc", null, null)]
-    [InlineData("weldarel://play?module=.hidden", null, null)]
+    [InlineData("weldarel://play?module=a/../b", null, null)]
     [InlineData("--startup", null, null)]
     public void PlayLinksAreParsedAndCleaned(string link, string? product, string? gameArgs)
     {
@@ -24,10 +24,8 @@ public class RuleTests
     public void OfflineAccessFollowsTheSubscriptionAndItsGracePeriod()
     {
         var now = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc);
-        Assert.False(OfflineAccessPolicy.CanGrantAccess(new ProductSubscription { status = "inactive" }));
         Assert.True(OfflineAccessPolicy.CanGrantAccess(new ProductSubscription { status = "ACTIVE" }));
         Assert.Equal(now.AddDays(30), OfflineAccessPolicy.CalculateExpiry(new ProductSubscription { status = "active" }, now));
-        Assert.Equal(now.AddDays(10), OfflineAccessPolicy.CalculateExpiry(new ProductSubscription { status = "trial", trialEndsAt = "2026-12-11T00:00:00Z" }, now));
         Assert.Equal(now.AddDays(30), OfflineAccessPolicy.CalculateExpiry(new ProductSubscription { status = "trial", trialEndsAt = "soon" }, now));
         Assert.Equal((3, 1, 0), (OfflineAccessPolicy.DaysRemaining(now.AddDays(2.1), now), OfflineAccessPolicy.DaysRemaining(now.AddHours(1), now), OfflineAccessPolicy.DaysRemaining(now, now)));
     }

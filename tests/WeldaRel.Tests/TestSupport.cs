@@ -113,17 +113,6 @@ public static class Api
         launcher.Settings.SaveAuth();
     }
 
-    /// <summary>A folder on PATH with an xdg-open that records what it was asked to open.</summary>
-    public static string FakeOpener()
-    {
-        var bin = TempDir();
-        var log = Path.Combine(bin, "opened.txt");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {log}\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
-        return log;
-    }
-
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
@@ -138,6 +127,23 @@ public static class Api
             await Task.Delay(20);
         }
     }
+}
+
+/// <summary>An xdg-open that records what it was asked to open, on PATH until disposed.</summary>
+public sealed class FakeOpener : IDisposable
+{
+    readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+    public string Log { get; } = Path.Combine(Api.TempDir(), "opened.txt");
+
+    public FakeOpener()
+    {
+        var bin = Path.GetDirectoryName(Log)!;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {Log}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("PATH", _path);
 }
 
 /// <summary>The game side's transport and serializer for the Core handoff.</summary>

@@ -195,17 +195,17 @@ public class ViewModelTests
     public async Task J12_BrowseLocalFilesOpensTheInstallFolder()
     {
         var (launcher, _) = await Installed();
-        var opened = Api.FakeOpener();
+        using var opener = new FakeOpener();
         new PropertiesViewModel(launcher, "weldarel").BrowseLocalFiles();
-        await Api.Until(() => File.Exists(opened));
-        Assert.Equal(launcher.GameDirectory, File.ReadAllText(opened).Trim());
+        await Api.Until(() => File.Exists(opener.Log));
+        Assert.Equal(launcher.GameDirectory, File.ReadAllText(opener.Log).Trim());
     }
 
     [AvaloniaFact]
     public async Task J14_J15_SignInThroughTheBrowserThenSignOut()
     {
         Api.Reset();
-        var opened = Api.FakeOpener();
+        using var opener = new FakeOpener();
         Api.Routes["/api/login/start"] = request => (200, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
         { url = $"http://127.0.0.1:{request.QueryString["callback_port"]}/callback?id_token={Api.Jwt("user-7")}&refresh_token=r&expires_in=600" }));
         Api.Json("/api/me", new { user = new { email = "learner@example.test" }, capabilities = new { productSubscriptions = new { weldarel = new { status = "active" } } } });
@@ -214,8 +214,8 @@ public class ViewModelTests
 
         var login = settings.LoginAsync();
         Assert.False(settings.IsNotBusy);
-        await Api.Until(() => File.Exists(opened));
-        using (var browser = new HttpClient()) await browser.GetStringAsync(File.ReadAllText(opened).Trim());
+        await Api.Until(() => File.Exists(opener.Log));
+        using (var browser = new HttpClient()) await browser.GetStringAsync(File.ReadAllText(opener.Log).Trim());
         await login;
 
         Assert.Equal((true, "learner@example.test", "✓ Active Subscription"), (settings.IsLoggedIn, settings.UserEmail, settings.SubscriptionStatus));

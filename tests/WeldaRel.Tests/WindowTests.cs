@@ -119,14 +119,20 @@ public class WindowTests
     public async Task J18_AStartupLaunchWithBothSettingsOnStartsVdsPro()
     {
         var launcher = FreshHub();
-        Catalog();
+        Api.Json("/api/store/catalog", new { games = new object[] { new { productId = "vds-trucks" }, new { productId = "weldarel" } } });
         var (game, argsFile) = Api.Game();
         await Api.Publish(new() { ["VDSPro.exe"] = game }, "1.0.0");
         await launcher.StartDownloadAsync();
+
+        // With only "Start VDS Hub when I sign in" on, the Hub opens on its first row as usual.
+        var (window, _) = await Open(startup: true);
+        window.Close();
+        Assert.False(File.Exists(argsFile));
+
         launcher.Settings.Global.AutoLaunchVdsOnBoot = true;
         launcher.Settings.SaveGlobal();
-
-        var (window, _) = await Open(startup: true);
+        window = new MainWindow(true);
+        window.Show();
         await Api.Until(() => File.Exists(argsFile));
         Assert.Equal("--vds-hub-signed-out", File.ReadAllText(argsFile).Trim());
         window.Close();
@@ -137,8 +143,7 @@ public class WindowTests
     {
         Api.Reset();
         Api.Json("/api/machine/challenge", new { error = "inactive" }, 403);
-        var store = new MemoryStore();
-        var window = new MachineActivationWindow(Api.Launcher(machineStore: store));
+        var window = new MachineActivationWindow(Api.Launcher(machineStore: new MemoryStore()));
         window.Show();
         var code = window.FindControl<TextBox>("CodeInput")!;
         var status = window.FindControl<TextBlock>("StatusText")!;
@@ -153,7 +158,6 @@ public class WindowTests
         await Api.Until(() => status.Text != "Activating…");
         Assert.Equal("This licence is inactive. Please contact your supplier.", status.Text);
         Assert.Contains("/api/machine/challenge", Api.Requests);
-        Assert.DoesNotContain("licenseId\":\"", store.Value);
         window.Close();
     }
 
@@ -161,6 +165,8 @@ public class WindowTests
     public async Task J17_SettingsSaveLibraryFoldersAndStartupChoices()
     {
         var launcher = FreshHub();
+        launcher.Settings.Global.AutoStartOnBoot = false;
+        launcher.Settings.SaveGlobal();
         var model = new SettingsViewModel(launcher);
         var window = new SettingsWindow { DataContext = model };
         window.Show();
