@@ -34,9 +34,10 @@ public class LauncherServiceTests
         var (game, _) = Api.Game();
         await Api.Publish(new() { ["VDSPro.exe"] = game, ["data/lessons.json"] = "[1,2]" }, "1.0.0");
         // The first request for a chunk fails with a server error; the retry installs it.
-        var chunk = Api.Routes["/api/depot/weldarel/chunk/" + ChunkOf("[1,2]")];
+        var path = "/api/depot/weldarel/chunk/" + ChunkOf("[1,2]");
+        var chunk = Api.Routes[path];
         var failures = 1;
-        Api.Routes["/api/depot/weldarel/chunk/" + ChunkOf("[1,2]")] = request => Interlocked.Decrement(ref failures) >= 0 ? (500, []) : chunk(request);
+        Api.Routes[path] = request => Interlocked.Decrement(ref failures) >= 0 ? (500, []) : chunk(request);
         var (log, launcher) = Watch(Api.Launcher());
         var progress = new List<int>();
         launcher.ProgressChanged += (percent, _, _) => { lock (progress) progress.Add(percent); };
