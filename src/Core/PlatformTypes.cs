@@ -180,8 +180,12 @@ namespace WeldaRel.Core
             var buffer = Encoding.UTF8.GetBytes(html);
             response.ContentType     = "text/html";
             response.ContentLength64 = buffer.Length;
-            response.OutputStream.Write(buffer, 0, buffer.Length);
-            response.Close();
+            try
+            {
+                response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.Close();
+            }
+            catch { }
         }
 
         private static Dictionary<string, string> ParseQuery(string query)
@@ -197,7 +201,7 @@ namespace WeldaRel.Core
             foreach (var pair in pairs)
             {
                 if (string.IsNullOrEmpty(pair)) continue;
-                var kv  = pair.Split('=');
+                var kv  = pair.Split('=', 2);
                 var key = Uri.UnescapeDataString(kv[0]);
                 var val = kv.Length > 1 ? Uri.UnescapeDataString(kv[1]) : string.Empty;
                 result[key] = val;

@@ -45,7 +45,7 @@ public class CoreTests
     [Fact]
     public async Task TheLoginCallbackServerReturnsTheTokensOrAFailure()
     {
-        foreach (var (query, success) in new[] { ("id_token=i&access_token=a&refresh_token=r&expires_in=90", true), ("error=denied", false) })
+        foreach (var (query, success) in new[] { ("id_token=i==&access_token=a&refresh_token=r&expires_in=90", true), ("error=denied", false) })
         {
             using var server = new HttpListenerLoginCallbackServer();
             var port = server.Start(49200, 49230);
@@ -55,7 +55,7 @@ public class CoreTests
             await http.GetAsync($"http://127.0.0.1:{port}/callback?{query}");
             var result = await wait.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(success, result.Success);
-            if (success) Assert.Equal(("i", "r", 90), (result.IdToken, result.RefreshToken, result.ExpiresIn));
+            if (success) Assert.Equal(("i==", "r", 90), (result.IdToken, result.RefreshToken, result.ExpiresIn));
             else Assert.Equal("No token received", result.Error);
         }
     }
