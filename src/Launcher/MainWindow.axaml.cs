@@ -157,7 +157,8 @@ public partial class MainWindow : Window
         }
         catch
         {
-            // Fallback — show VDS Pro at least
+            // Fallback — show VDS Pro at least, in place of any rows added before the failure
+            _libraryGames.Clear();
             _libraryGames.Add(new LibraryGameItem
             {
                 ProductId = "weldarel",

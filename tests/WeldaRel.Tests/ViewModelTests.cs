@@ -179,6 +179,12 @@ public class ViewModelTests
 
         model.SetInstallLocation(library + "/../" + Path.GetFileName(library));
         Assert.StartsWith("Could not move files", model.VerifyStatus);
+
+        var otherVolume = Directory.CreateDirectory("/dev/shm/vds-test-" + Guid.NewGuid().ToString("N")).FullName;
+        model.SetInstallLocation(otherVolume);
+        Assert.True(File.Exists(Path.Combine(otherVolume, "weldarel", "lessons.json")));
+        Assert.False(Directory.Exists(Path.Combine(library, "weldarel")));
+        Directory.Delete(otherVolume, true);
     }
 
     static async Task<LauncherState> StateOf(LauncherService launcher)

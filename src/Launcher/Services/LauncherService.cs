@@ -350,7 +350,17 @@ public class LauncherService
             throw new IOException("The destination already contains a folder for this simulator.");
         if (Directory.Exists(currentDirectory))
         {
-            Directory.Move(currentDirectory, newGameDir);
+            try { Directory.Move(currentDirectory, newGameDir); }
+            catch (IOException) when (!Path.GetFullPath(newGameDir).StartsWith(Path.GetFullPath(currentDirectory) + Path.DirectorySeparatorChar))
+            {
+                // Directory.Move cannot cross volumes: copy the folder, then remove the old one.
+                Directory.CreateDirectory(newGameDir);
+                foreach (var dir in Directory.GetDirectories(currentDirectory, "*", SearchOption.AllDirectories))
+                    Directory.CreateDirectory(Path.Combine(newGameDir, Path.GetRelativePath(currentDirectory, dir)));
+                foreach (var file in Directory.GetFiles(currentDirectory, "*", SearchOption.AllDirectories))
+                    File.Copy(file, Path.Combine(newGameDir, Path.GetRelativePath(currentDirectory, file)));
+                Directory.Delete(currentDirectory, true);
+            }
         }
         try
         {
@@ -1415,10 +1425,10 @@ public class LauncherService
                 try
                 {
                     token.ThrowIfCancellationRequested();
-                    if (_isPaused && _pauseTcs != null)
+                    if (_isPaused && _pauseTcs is { } pause)
                     {
                         ReportProgress("Paused", true);
-                        await _pauseTcs.Task.WaitAsync(token);
+                        await pause.Task.WaitAsync(token);
                     }
 
                     var data = await DownloadChunkWithRetry(productId, hash, token, serverManifest.PrivateChunks ? serverManifest.Branch : null);
