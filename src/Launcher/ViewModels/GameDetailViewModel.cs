@@ -188,8 +188,8 @@ public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
         });
 
         MainButtonCommand = new RelayCommand(OnMainButtonClicked);
-        PlayInVrCommand = new RelayCommand(() => OnPlayWithArgsClicked("-vr"));
-        PlayInVrWithEyeTrackingCommand = new RelayCommand(() => OnPlayWithArgsClicked("-vr -vrEyeTracking"));
+        PlayInVrCommand = new RelayCommand(() => OnPlayWithArgsClicked(LauncherService.VrLaunchArg));
+        PlayInVrWithEyeTrackingCommand = new RelayCommand(() => OnPlayWithArgsClicked(LauncherService.VrEyeTrackingLaunchArgs));
         UpdateGameCommand = new RelayCommand(OnUpdateGameClicked);
         OpenPropertiesCommand = new RelayCommand(() => OpenPropertiesRequested?.Invoke());
         BrowseFilesCommand = new RelayCommand(OnBrowseFiles);
