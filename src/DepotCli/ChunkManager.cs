@@ -57,7 +57,6 @@ public class ChunkManager
 
         int windowEnd = Math.Min(data.Length, MAX_CHUNK_SIZE);
         uint h = 0;
-        int fallback = windowEnd;
 
         int shortLimit = Math.Min(windowEnd, TARGET_CHUNK_SIZE);
         // The hash starts at MIN_CHUNK_SIZE, so the first 1 MiB never affects the cut. Up to 4 MiB
@@ -78,7 +77,7 @@ public class ChunkManager
                 return i + 1;
         }
 
-        return fallback;
+        return windowEnd;
     }
 
     private static async Task StreamFileChunks(

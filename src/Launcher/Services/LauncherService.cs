@@ -678,7 +678,7 @@ public class LauncherService
             var code = $"0x{native.NativeErrorCode:X}";
             return native.NativeErrorCode switch
             {
-                1260 or 4551 => "Windows blocked the simulator from starting (security policy, " + "error " + code + "). Its files " +
+                1260 or 4551 => "Windows blocked the simulator from starting (security policy, error " + code + "). Its files " +
                                 "are intact, so verify or repair will not help. Check Smart App Control in Windows Security.",
                 _ => $"Windows could not start the simulator: {native.Message} (error {code}).",
             };
@@ -1393,13 +1393,13 @@ public class LauncherService
         {
             var downloadStartedAt = DateTime.UtcNow;
             var progressLock = new object();
-            var lastProgressPercent = (int)DownloadProgress.CalculatePercent(preparedBytes, totalPreparedSize);
+            var lastProgressPercent = DownloadProgress.CalculatePercent(preparedBytes, totalPreparedSize);
             var lastProgressAt = DateTime.MinValue;
 
             void ReportProgress(string? message = null, bool force = false)
             {
                 var current = Interlocked.Read(ref preparedBytes);
-                var percent = (int)DownloadProgress.CalculatePercent(current, totalPreparedSize);
+                var percent = DownloadProgress.CalculatePercent(current, totalPreparedSize);
                 var now = DateTime.UtcNow;
                 lock (progressLock)
                 {

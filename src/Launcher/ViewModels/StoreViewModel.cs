@@ -184,15 +184,12 @@ public class StoreViewModel : INotifyPropertyChanged
     {
         // Category "simulator" gives 🎮 and any other category gives 📦. Known product ids override
         // either, e.g. "vds-trucks" always gives 🚛.
-        return (category == "simulator" ? "🎮" : "📦") switch
+        return productId switch
         {
-            var other => productId switch
-            {
-                "weldarel" => "🚗",
-                "vds-trucks" => "🚛",
-                "vds-hazard" => "⚠",
-                _ => other
-            }
+            "weldarel" => "🚗",
+            "vds-trucks" => "🚛",
+            "vds-hazard" => "⚠",
+            _ => category == "simulator" ? "🎮" : "📦"
         };
     }
 
