@@ -223,10 +223,10 @@ public class SettingsManager
     {
         // macOS: ~/Library/Application Support/WeldaRel/
         // Windows: %LOCALAPPDATA%/WeldaRel/
-        var base_ = RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
+        var appData = RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
             : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(base_, "WeldaRel");
+        return Path.Combine(appData, "WeldaRel");
     }
 
     /// <summary>
@@ -235,10 +235,10 @@ public class SettingsManager
     /// </summary>
     private static string GetDefaultLibraryPath()
     {
-        var base_ = RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
+        var appData = RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
             : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(base_, "WeldaRel", "Games");
+        return Path.Combine(appData, "WeldaRel", "Games");
     }
 
     #endregion

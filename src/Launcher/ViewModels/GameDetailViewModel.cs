@@ -278,11 +278,11 @@ public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
         {
             // Any failure here is swallowed: network, timeout, bad JSON or a field of the wrong
             // type. The pack section then never reports a change.
-            var b = await _http.GetStringAsync($"{API_URL}/api/store/product/{_productId}");
-            using var document = JsonDocument.Parse(b);
-            var doc = document.RootElement;
+            var json = await _http.GetStringAsync($"{API_URL}/api/store/product/{_productId}");
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
             ContentPacks.Clear();
-            if (doc.TryGetProperty("contentPacks", out var packs))
+            if (root.TryGetProperty("contentPacks", out var packs))
             {
                 foreach (var pack in packs.EnumerateArray())
                 {
@@ -358,7 +358,7 @@ public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
         OnPropertyChanged(nameof(CanLaunchVr));
         OnPropertyChanged(nameof(CanUpdateGame));
 
-        (string Text, bool Enabled, bool ShowProgress) = _state switch
+        (string text, bool enabled, bool showProgress) = _state switch
         {
             LauncherState.Checking => ("Checking...", false, false),
             LauncherState.Ready => ("Play", true, false),
@@ -374,9 +374,9 @@ public class GameDetailViewModel : INotifyPropertyChanged, IDisposable
             LauncherState.Running => ("Running", false, false),
             _ => ("...", false, false),
         };
-        ButtonText = Text;
-        IsButtonEnabled = Enabled;
-        IsProgressVisible = ShowProgress;
+        ButtonText = text;
+        IsButtonEnabled = enabled;
+        IsProgressVisible = showProgress;
         // A pending action or a running verification disables the button whatever the state says.
         if (_isMainActionPending || _isVerifying)
             IsButtonEnabled = false;

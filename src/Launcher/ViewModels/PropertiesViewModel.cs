@@ -430,11 +430,11 @@ namespace WeldaRel.Launcher.ViewModels
         /// </summary>
         private static string FormatBytes(long bytes)
         {
-            string[] s = { "B", "KB", "MB", "GB" };
-            int i = 0;
-            double d = bytes;
-            while (d >= 1024 && i < s.Length - 1) { d /= 1024; i++; }
-            return $"{d:F1} {s[i]}";
+            string[] sizes = { "B", "KB", "MB", "GB" };
+            int order = 0;
+            double size = bytes;
+            while (size >= 1024 && order < sizes.Length - 1) { size /= 1024; order++; }
+            return $"{size:F1} {sizes[order]}";
         }
 
         /// <summary>
