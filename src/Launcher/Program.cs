@@ -27,7 +27,7 @@ class Program
         {
             try
             {
-                var svc = new WeldaRel.Launcher.Services.LauncherService(null, null, null);
+                var svc = new LauncherService(null, null, null);
                 svc.SetCurrentProduct(playReq.ProductId, null);
                 // The handoff wait runs only after a successful launch; Main is synchronous, so it
                 // blocks here until the wait finishes.
