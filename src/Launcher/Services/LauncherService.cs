@@ -79,9 +79,9 @@ public class LauncherService
         {
             if (AutoUpdate || PinnedVersion is not null || IsDownloading ||
                 File.Exists(Path.Combine(GameDirectory, UPDATE_IN_PROGRESS))) return false;
-            var m = LoadLocalManifest();
-            return m is not null && m.ProductId == CurrentProductId && m.Platform == GetPlatform() &&
-                   m.Branch == Branch && m.PrivateChunks == Branch.StartsWith("client-", StringComparison.Ordinal) &&
+            var manifest = LoadLocalManifest();
+            return manifest is not null && manifest.ProductId == CurrentProductId && manifest.Platform == GetPlatform() &&
+                   manifest.Branch == Branch && manifest.PrivateChunks == Branch.StartsWith("client-", StringComparison.Ordinal) &&
                    HasLaunchableInstall();
         }
     }
@@ -549,9 +549,9 @@ public class LauncherService
             using var doc = JsonDocument.Parse(json);
             var entries = new List<ChangelogEntry>();
             var root = doc.RootElement;
-            if (root.TryGetProperty("changelog", out var cl))
+            if (root.TryGetProperty("changelog", out var changelog))
             {
-                foreach (var item in cl.EnumerateArray())
+                foreach (var item in changelog.EnumerateArray())
                 {
                     entries.Add(new ChangelogEntry
                     {
